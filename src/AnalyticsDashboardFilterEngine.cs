@@ -161,8 +161,9 @@ public static class AnalyticsDashboardFilterEngine
             }
             switch (AnalyticsDashboardFilterSelectionHelper.GetControlKind(filter))
             {
+                case AnalyticsFilterControlKind.MultiValue:
                 case AnalyticsFilterControlKind.Dropdown:
-                    // A dropdown can carry several values, so the filter's own operator is reduced
+                    // Both controls can carry several values, so the filter's own operator is reduced
                     // to In or NotIn. NotEquals and NotIn become NotIn, and every other operator
                     // becomes In.
                     merged.Add(new AnalyticsFilter(
