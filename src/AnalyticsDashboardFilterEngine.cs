@@ -37,7 +37,7 @@ public static class AnalyticsDashboardFilterEngine
             // ToDictionary throws if two charts share a DashboardItemId.
             var fieldsByItem = items.ToDictionary(
                 chart => chart.DashboardItemId,
-                chart => (IReadOnlyList<AnalyticsDashboardFieldOption>)GetFields(
+                chart => GetFields(
                     chart.DashboardItemId,
                     chart.Query,
                     catalog));
