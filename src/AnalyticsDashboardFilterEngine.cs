@@ -176,7 +176,7 @@ public static class AnalyticsDashboardFilterEngine
                     break;
                 case AnalyticsFilterControlKind.DateRange:
                     // Either bound may be null, which leaves that side of the range open.
-                    var (fromDate, toExclusive) = AnalyticsDashboardFilterSelectionHelper.ResolveDateRange(selection, today);
+                    var (fromDate, toDate) = AnalyticsDashboardFilterSelectionHelper.ResolveDateRange(selection, today);
                     if (fromDate is not null)
                     {
                         merged.Add(new AnalyticsFilter(
@@ -185,12 +185,12 @@ public static class AnalyticsDashboardFilterEngine
                             fromDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                             null));
                     }
-                    if (toExclusive is not null)
+                    if (toDate is not null)
                     {
                         merged.Add(new AnalyticsFilter(
                             target.Field,
                             AnalyticsFilterOperator.LessThan,
-                            toExclusive.Value.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+                            toDate.Value.AddDays(1).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
                             null));
                     }
                     break;
