@@ -40,7 +40,7 @@ public static class AnalyticsDashboardFilterDiscovery
         IReadOnlyList<AnalyticsDashboardChartQuery> savedCharts,
         AnalyticsCatalog catalog)
     {
-        var merged = new List<AnalyticsDashboardFilter>();
+        var discovered = new List<AnalyticsDashboardFilter>();
 
         foreach (var field in savedCharts.SelectMany(chart => AnalyticsDashboardFilterEngine.GetFields(chart.DashboardItemId, chart.Query, catalog))
             .Where(field => field.FieldType is AnalyticsFieldType.Date or AnalyticsFieldType.Number or AnalyticsFieldType.Boolean or AnalyticsFieldType.Text)
@@ -65,10 +65,10 @@ public static class AnalyticsDashboardFilterDiscovery
 
             // A filter that reaches no chart is not offered.
             if (AnalyticsDashboardFilterEngine.ResolveTargets(filter, savedCharts, catalog).Count > 0)
-                merged.Add(filter);
+                discovered.Add(filter);
         }
 
-        return merged;
+        return discovered;
     }
 
     private static AnalyticsDashboardFilter NormalizeReferenceControl(
@@ -98,7 +98,7 @@ public static class AnalyticsDashboardFilterDiscovery
         IReadOnlyList<AnalyticsDashboardChartQuery> savedCharts,
         AnalyticsCatalog catalog)
     {
-        var referenced = new List<(AnalyticsDashboardFilter Filter, int GlobalCount, int OriginalChartIndex, int SelectionIndex)>();
+        var referenced = new List<(AnalyticsDashboardFilter Filter, int TargetCount, int OriginalChartIndex, int SelectionIndex)>();
         foreach (var filter in filters.Where(filter => filter.Placement == AnalyticsFilterPlacement.MainDashboard))
         {
             var targets = AnalyticsDashboardFilterEngine.ResolveTargets(filter, savedCharts, catalog);
@@ -126,7 +126,7 @@ public static class AnalyticsDashboardFilterDiscovery
         // first, then by chart and selection position.
         return filters.Where(filter => filter.Placement == AnalyticsFilterPlacement.DetailPage)
             .Concat(referenced
-                .OrderByDescending(candidate => candidate.GlobalCount)
+                .OrderByDescending(candidate => candidate.TargetCount)
                 .ThenBy(candidate => candidate.OriginalChartIndex)
                 .ThenBy(candidate => candidate.SelectionIndex)
                 .Select(candidate => candidate.Filter))
@@ -141,11 +141,11 @@ public static class AnalyticsDashboardFilterDiscovery
 
     private static Guid StableId(AnalyticsTableRef table, string column, AnalyticsFieldType type)
     {
-        var (schema, name, value, fieldType) = PhysicalKey(table, column, type);
+        var (schema, name, columnName, fieldType) = PhysicalKey(table, column, type);
         // Each part is prefixed with its length so different splits cannot join into the same
         // text, e.g. "3:DBO5:SALES6:REGION:" plus the numeric field type. The first 16 bytes of
         // the SHA-256 hash give the same id on every run.
-        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes($"{schema.Length}:{schema}{name.Length}:{name}{value.Length}:{value}:{(int)fieldType}"));
+        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes($"{schema.Length}:{schema}{name.Length}:{name}{columnName.Length}:{columnName}:{(int)fieldType}"));
         return new Guid(bytes.AsSpan(0, 16));
     }
 }
