@@ -64,8 +64,7 @@ public static class AnalyticsDashboardFilterSelectionHelper
         // A non-null Values list wins even when it is empty, and Value is then ignored. Nulls are
         // dropped and duplicates removed ordinally, keeping first order: ["a", null, "a", "b"]
         // gives ["a", "b"].
-        return (selection.Values ?? new List<string>(
-            new[] { selection.Value! }.Where(value => value is not null)))
+        return (selection.Values ?? [selection.Value!])
             .Where(value => value is not null)
             .Distinct(StringComparer.Ordinal)
             .ToList();
@@ -145,7 +144,7 @@ public static class AnalyticsDashboardFilterSelectionHelper
         // Presets match case-insensitively and both bounds are inclusive. With now on the 15th of
         // a 31-day month, last7days runs from the 9th to the 15th and thismonth from the 1st to
         // the 31st. Lastmonth ends the day before monthStart, so February's length is handled.
-        return (selection.DatePreset?.ToLowerInvariant()) switch
+        return selection.DatePreset?.ToLowerInvariant() switch
         {
             null or "" or "custom" => (ParseDate(selection.From), ParseDate(selection.To)),
             "today" => (now, now),
